@@ -6,26 +6,15 @@ using Fensanix.Foundation.Data.DbClient;
 using Fensanix.Foundation.Data.Sbo;
 using Fensanix.Foundation.Data.Sbo.BusinessObjects;
 using Fensanix.Foundation.Data.Sbo.BusinessObjects.Definitions.Tables;
-using Fensanix.Foundation.Data.Sbo.Exceptions;
 using Fensanix.Foundation.Data.Sbo.Providers;
 using Fensanix.Foundation.Data.Sbo.Providers.Generics;
 using Fensanix.Foundation.Data.Sbo.Utilities;
 using Fensanix.Foundation.Diagnostics;
-using Fensanix.Foundation.Execution;
 using Fensanix.Foundation.Reflection;
 using Fensanix.Foundation.Resources;
 using Fensanix.Sbo.Logex.Data.BusinessObjects;
-using Fensanix.Sbo.Logex.Data.Generators.CatchWeightCalc;
-using Fensanix.Sbo.Logex.Data.Generators.TordeniaDocumentTotalCalculation;
-using Fensanix.Sbo.Logex.Data.Generators.StorageLocationSuggestionGenerator;
-using Fensanix.Sbo.Logex.Data.Generators.WorkflowDocAfterCreate;
-using Fensanix.Sbo.Logex.Data.Generators.WorkflowDocAfterDelete;
-using Fensanix.Sbo.Logex.Data.Generators.WorkflowDocBeforeCreate;
-using Fensanix.Sbo.Logex.Data.Generators.WorkflowDocBeforeUpdate;
-using Fensanix.Sbo.Logex.Data.Generators.WorkflowFinancial;
-using Fensanix.Sbo.Logex.Data.Generators.WorkflowQueueObject;
-using Fensanix.Sbo.Logex.Data.Generators.WorkflowQueueRightMouse;
 using Fensanix.Sbo.Logex.Data.Providers;
+using Fensanix.Sbo.Logex.Solvitix;
 using Fensanix.Sbo.Logex.Solvitix.BusinessObjects.Definitions.Tables;
 using Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController;
 
@@ -60,6 +49,7 @@ namespace AddUpdateScript
             try
             {
                 LogProvider.SetConsoleAppender("WARN");
+                if (args.Length > 0) CONNECTION_STRING = args[0];
                 Execute();
             }
             catch (Exception ex)

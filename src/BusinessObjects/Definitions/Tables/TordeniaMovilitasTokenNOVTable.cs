@@ -1,4 +1,3 @@
-using Fensanix.Foundation.Data.DbClient.Attributes;
 using Fensanix.Foundation.Data.Sbo;
 using Fensanix.Foundation.Data.Sbo.Attributes;
 using Fensanix.Foundation.Data.Sbo.BusinessObjects.Definitions.Tables;

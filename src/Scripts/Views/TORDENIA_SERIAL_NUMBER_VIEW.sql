@@ -1,0 +1,1 @@
+SELECT "OITM"."ItemCode", "OITM"."CodeBars" FROM "OITM" WHERE "OITM"."ManSerNum" = 'Y'
