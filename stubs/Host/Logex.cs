@@ -78,7 +78,8 @@ namespace Fensanix.Sbo.Logex.Data
             => Error(log, 2018, "Serial number '{0}' is in stock; it can not be used for new stock.", serialNumber);
 
         public static FensanixError MaximumSerialNumberInStockIsReached(ILog log, int numberOfNewSerialNumbers, double numberOfFreeSerialNumbers, string tordeniaWarehouseCode, int? luid)
-            => Error(log, 2019, "The maximum of serial numbers in stock is reached: {0} new, {1} free (logistic unit {3}).", numberOfNewSerialNumbers, numberOfFreeSerialNumbers, tordeniaWarehouseCode, luid);
+            => Error(log, 2019, "The maximum of serial numbers in stock is reached{2}: {0} new, {1} free.", numberOfNewSerialNumbers, numberOfFreeSerialNumbers,
+                     luid.HasValue ? " on logistic unit '" + luid + "'" : "");
 
         private static FensanixError Error(ILog log, int code, string format, params object[] values)
         {
