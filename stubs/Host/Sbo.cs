@@ -183,7 +183,7 @@ namespace Fensanix.Foundation.Data.Sbo.Providers
 
 namespace Fensanix.Foundation.Data.Sbo.Providers.Generics
 {
-    public class TordeniaDataInternalKeyProvider<T> : SboProvider where T : TordeniaDataInternalKey
+    public class TordeniaDataInternalKeyProvider<T> : SboProvider
     {
     }
 }
