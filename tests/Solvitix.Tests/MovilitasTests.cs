@@ -49,6 +49,14 @@ namespace Solvitix.Tests
         }
 
         [Fact]
+        public void ABatchWithoutABestBeforeDateIsStillAskedAbout()
+        {
+            Db.Exec(Db.Shared, "UPDATE TORDENIA_ITRI SET BestBeforeDate = NULL");
+
+            Assert.Equal(new[] { "Batch or expiry date does not match the pack" }, Receive("P1001"));
+        }
+
+        [Fact]
         public void AnItemOutsideTheViewMakesNoCall()
         {
             SetParameter("NOV_ASEC", "wrong");

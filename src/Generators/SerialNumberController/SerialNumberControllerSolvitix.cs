@@ -401,10 +401,11 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
             }
 
             // The token is sent both in the query string and in the x-access-token header. Values
-            // are inserted without URL encoding, and expiry_date is written as two-digit year,
-            // month, day, for example 250131.
+            // are URL-encoded, and expiry_date is written as two-digit year, month, day, for
+            // example 250131, or left empty when there is no best-before date.
             URL = String.Format("{0}?token={1}&channel_key={2}&warehouse_id={3}&product_code={4}&serial_number={5}&batch={6}&expiry_date={7}&language={8}&product_code_scheme={9}",
-                URL, token, channel_key, warehouse_id, codebars, serialKey, lot, notBefore.Value.ToString("yyMMdd"), language, product_code_scheme);
+                URL, WebUtility.UrlEncode(token), WebUtility.UrlEncode(channel_key), WebUtility.UrlEncode(warehouse_id), WebUtility.UrlEncode(codebars),
+                WebUtility.UrlEncode(serialKey), WebUtility.UrlEncode(lot), notBefore?.ToString("yyMMdd"), WebUtility.UrlEncode(language), WebUtility.UrlEncode(product_code_scheme));
             Uri address = new Uri(URL);
             // Only the part up to the path is logged, so the query string with the token does not
             // appear in the log.
