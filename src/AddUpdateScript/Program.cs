@@ -272,9 +272,9 @@ namespace AddUpdateScript
                     query = query.Substring(0, pStart2) +
                             query.Substring(pStart2 + pStartL.Length + pDbType.Length, pEnd2 - pStart2 - pStartL.Length - pDbType.Length) +
                             query.Substring(pEnd2 + pEndL.Length);
-                    // Moves the end position back by the length of the removed markers, so the
+                    // Moves the end position back by the length of the removed start marker, so the
                     // next search starts right after the kept text.
-                    pEnd2 -= pStartL.Length + pDbType.Length + pEndL.Length;
+                    pEnd2 -= pStartL.Length + pDbType.Length;
                 }
                 else
                 {
