@@ -88,10 +88,8 @@ namespace Fensanix.Sbo.Logex.Solvitix.Providers
 
             // The format is used as a regular expression; an empty format turns the format check
             // off.
-            if(!string.IsNullOrEmpty(itemInfo.SerialNumberFormat))
+            if(!string.IsNullOrEmpty(itemInfo.SerialNumberFormat) && serialNumbers != null)
             {
-                // serialNumbers is iterated before its null check below, so passing null throws
-                // here.
                 foreach (string serialNumber in serialNumbers)
                 {
                     if (!SerialNumberMatchesFormat(serialNumber, itemInfo.SerialNumberFormat))
@@ -153,7 +151,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Providers
                 numberOfNewSerialNumbers = serialKey.HasValue ? 1 : fullListOfSerialNumbers.Count - existingSerialNumberKeys.Count;
             }
 
-            if (serialNumbers.Count > 0)
+            if (serialNumbers != null && serialNumbers.Count > 0)
             {
                 // are there any serial numbers from another categories?
                 if (itriKey.HasValue)

@@ -222,9 +222,9 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
             String token = null;
             WebServiceAuthResponse response = null;
 
-            // When tracking is off, or the item is not in the configured view, no service call is
-            // made and no error is added.
-            if (useTrack == false) { return listOfErrors; }
+            // When tracking is off, there are no serial numbers, or the item is not in the
+            // configured view, no service call is made and no error is added.
+            if (useTrack == false || serialNumbers == null) { return listOfErrors; }
 
             //Verify Items is permitted.
             if (IsItemAllowed(parameters, itemCode) == false) { return listOfErrors; }
