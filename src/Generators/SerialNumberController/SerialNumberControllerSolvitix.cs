@@ -99,8 +99,8 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
             string endSerialNumber, DocumentRef docRef)
         {
 
-            double val1;
-            double val2;
+            BigInteger val1;
+            BigInteger val2;
 
             Collection<string> rv = new Collection<string>();
             string prefix = string.Empty;
@@ -110,19 +110,18 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
 
             bool forceUppercase = new TordeniaSerialNumberProvider(Connection).AllwaysEnterInUppercase();
 
-            // The non-short-circuit & evaluates both TryParse calls, so val1 and val2 are always
-            // set. The branch runs only when neither serial parses as a whole number; if just one
-            // parses, the range uses the numeric value of both as they stand.
-            if (!double.TryParse(startSerialNumber, out val1) &
-                !double.TryParse(endSerialNumber, out val2))
+            // The branch runs unless both serials parse as whole numbers, so a plain number and a
+            // prefixed serial still get the prefix and width checks.
+            if (!BigInteger.TryParse(startSerialNumber, out val1) ||
+                !BigInteger.TryParse(endSerialNumber, out val2))
             {
                 // Both serials must end in a digit, or the range has no numeric tail to count on.
-                if (!double.TryParse(startSerialNumber.Substring(startSerialNumber.Length - 1), out val1))
+                if (!BigInteger.TryParse(startSerialNumber.Substring(startSerialNumber.Length - 1), out val1))
                 {
                     throw new FensanixException(FensanixErrors.SerialNumberForRangeShouldBeNumeric(s_log,
                         startSerialNumber));
                 }
-                if (!double.TryParse(endSerialNumber.Substring(endSerialNumber.Length - 1), out val2))
+                if (!BigInteger.TryParse(endSerialNumber.Substring(endSerialNumber.Length - 1), out val2))
                 {
                     throw new FensanixException(FensanixErrors.SerialNumberForRangeShouldBeNumeric(s_log,
                         endSerialNumber));
@@ -134,7 +133,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
                 {
                     if (Char.IsDigit(startSerialNumber[i]))
                     {
-                        if (double.TryParse(startSerialNumber.Substring(i), out val1))
+                        if (BigInteger.TryParse(startSerialNumber.Substring(i), out val1))
                         {
                             vstart = startSerialNumber.Substring(i);
                             prefix = startSerialNumber.Substring(0, i);
@@ -147,7 +146,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
                 {
                     if (Char.IsDigit(endSerialNumber[i]))
                     {
-                        if (double.TryParse(endSerialNumber.Substring(i), out val2))
+                        if (BigInteger.TryParse(endSerialNumber.Substring(i), out val2))
                         {
                             vend = endSerialNumber.Substring(i);
                             // The non-numeric head of the end serial is kept in postfix only so it
@@ -172,7 +171,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
                         startSerialNumber, endSerialNumber));
                 }
             }
-            double current = val1;
+            BigInteger current = val1;
             // After the width check above, this is the width of the numeric part. In the
             // all-numeric path, the two inputs may differ in length and the longer one wins.
             int maxLength = Math.Max(vstart.Length, vend.Length);
@@ -182,7 +181,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
             // end value below the start gives an empty collection.
             while (current <= val2)
             {
-                // PadLeft restores the leading zeros lost by the double conversion. If a value
+                // PadLeft restores the leading zeros lost by the number conversion. If a value
                 // grows wider than maxLength, it is not truncated.
                 string serial = prefix + current.ToString().PadLeft(maxLength, padChar);
                 if (forceUppercase)
