@@ -422,7 +422,17 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
 
             //Retrieve the response
 
-            HttpWebResponse webResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            HttpWebResponse webResponse;
+            try
+            {
+                webResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            }
+            catch (WebException ex)
+            {
+                // An error status, or no answer at all, reaches the caller as no response.
+                s_log.Error("The verify single pack request failed.", ex);
+                return null;
+            }
 
             using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
             {
