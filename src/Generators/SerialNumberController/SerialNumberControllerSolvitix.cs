@@ -92,7 +92,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
 
         public SerialNumberControllerSolvitix(SboConnection conn)
         {
-            base.Connection = (TordeniaDbConnection) conn;
+            base.Connection = conn;
         }
 
         public Collection<string> CreateSerialNumberRange(TordeniaDictionary<string, TordeniaParameterValue> parameters, string startSerialNumber,
@@ -247,27 +247,25 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
                 WebServiceResponse responseServiceSingle  = VerifySinglePack(parameters, itemCode, itriKey, serialNumbers[0], token);
                 if (responseServiceSingle == null) 
                 {
-                    listOfErrors.Add(new FensanixError(999, "No response", new List<object>().ToArray()));
+                    listOfErrors.Add(new FensanixError(999, "No response", new object[0]));
                     return listOfErrors;
                 }
 
                 if (responseServiceSingle.success == false)
                 {
-                    listOfErrors.Add(new FensanixError(999, responseServiceSingle.message, new List<object>().ToArray()));
+                    listOfErrors.Add(new FensanixError(999, responseServiceSingle.message, new object[0]));
                     return listOfErrors;
                 }
 
             }
             else
             {
-                listOfErrors.Add(new FensanixError(999, "No authorization Movilitas API", new List<object>().ToArray()));
+                listOfErrors.Add(new FensanixError(999, "No authorization Movilitas API", new object[0]));
                 return listOfErrors;
             }
 
             return listOfErrors;
         }
-
-        #region New methods
 
         /// <summary>
         /// Returns the Token column of the first row of the token query, or null when it returns no
@@ -329,10 +327,6 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
             ServicePointManager.MaxServicePointIdleTime = 0;
             RestApiCient 
                 client = new RestApiCient(URL);
-            WebServiceAuthRequest 
-                requestAuth = new WebServiceAuthRequest();
-            requestAuth.api_key    = apiKey;
-            requestAuth.api_secret = apiSecret;
 
             RestApiResponse<WebServiceAuthResponse> response = client.DoAction<WebServiceAuthRequest, WebServiceAuthResponse>(
                 RestMethodType.POST, "", new WebServiceAuthRequest()
@@ -454,8 +448,6 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
             return null;
 
         }
-
-        #endregion
 
         /// <summary>
         /// Produces numberOfSerialNumbers values, each a random offset in [0, randomizationNumber)
