@@ -104,7 +104,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
 
             Collection<string> rv = new Collection<string>();
             string prefix = string.Empty;
-            string postfix = string.Empty;
+            string endPrefix = string.Empty;
             string vstart = startSerialNumber;
             string vend = endSerialNumber;
 
@@ -149,9 +149,9 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
                         if (BigInteger.TryParse(endSerialNumber.Substring(i), out val2))
                         {
                             vend = endSerialNumber.Substring(i);
-                            // The non-numeric head of the end serial is kept in postfix only so it
+                            // The non-numeric head of the end serial is kept in endPrefix only so it
                             // can be compared with prefix below; it is never appended.
-                            postfix = endSerialNumber.Substring(0, i);
+                            endPrefix = endSerialNumber.Substring(0, i);
                             break;
                         }
                     }
@@ -165,7 +165,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
                         FensanixErrors.SerialNumberForRangeAmountDigitsShouldBeEqual(s_log, startSerialNumber,
                             endSerialNumber));
                 }
-                if (!prefix.Equals(postfix))
+                if (!prefix.Equals(endPrefix))
                 {
                     throw new FensanixException(FensanixErrors.SerialNumberForRangePrefixDoesNotMatch(s_log,
                         startSerialNumber, endSerialNumber));
@@ -362,7 +362,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
         public WebServiceResponse VerifySinglePack(TordeniaDictionary<string, TordeniaParameterValue> parameters, 
                                                    string itemCode, 
                                                    int?   itriKey, 
-                                                   String serialKey,
+                                                   String serialNumber,
                                                    String token)
         {
 
@@ -374,7 +374,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
             String language         = TordeniaParameterValueProvider.GetParameterValue(parameters, TordeniaExtensionParameterCodesSolvitix.SERIALNUMBER_CONTROLER_LANGUAGE, "");
             String product_code_scheme = TordeniaParameterValueProvider.GetParameterValue(parameters, TordeniaExtensionParameterCodesSolvitix.SERIALNUMBER_CONTROLER_PRODUCT_CODE_SCHEME, "");
             String lot              = null;
-            DateTime? notBefore     = null;
+            DateTime? bestBeforeDate = null;
             String codebars         = null;
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol  = SecurityProtocolType.Tls12;
@@ -384,11 +384,11 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
 
             using (ISboRecordset rs = SboRecordsetHelper.RunQuery(s_log, action, Connection))
             {
-                // If no batch row exists, lot, notBefore and codebars stay null.
+                // If no batch row exists, lot, bestBeforeDate and codebars stay null.
                 if (rs.RecordCount > 0 && rs.EoF == false)
                 {
                     lot       = rs.GetTypedValue<String>("BatchNumber");
-                    notBefore = rs.GetTypedValue<DateTime?>("BestBeforeDate");
+                    bestBeforeDate = rs.GetTypedValue<DateTime?>("BestBeforeDate");
                     codebars  = rs.GetTypedValue<String>("CodeBars");
                 }
             }
@@ -398,7 +398,7 @@ namespace Fensanix.Sbo.Logex.Solvitix.Generators.SerialNumberController
             // example 250131, or left empty when there is no best-before date.
             URL = String.Format("{0}?token={1}&channel_key={2}&warehouse_id={3}&product_code={4}&serial_number={5}&batch={6}&expiry_date={7}&language={8}&product_code_scheme={9}",
                 URL, WebUtility.UrlEncode(token), WebUtility.UrlEncode(channel_key), WebUtility.UrlEncode(warehouse_id), WebUtility.UrlEncode(codebars),
-                WebUtility.UrlEncode(serialKey), WebUtility.UrlEncode(lot), notBefore?.ToString("yyMMdd"), WebUtility.UrlEncode(language), WebUtility.UrlEncode(product_code_scheme));
+                WebUtility.UrlEncode(serialNumber), WebUtility.UrlEncode(lot), bestBeforeDate?.ToString("yyMMdd"), WebUtility.UrlEncode(language), WebUtility.UrlEncode(product_code_scheme));
             Uri address = new Uri(URL);
             // Only the part up to the path is logged, so the query string with the token does not
             // appear in the log.
