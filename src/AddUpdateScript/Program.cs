@@ -107,20 +107,20 @@ namespace AddUpdateScript
         /// </summary>
         private static void CreateUpdateExtensionsForSerialNumberController(SboConnection conn)
         {
-            TordeniaDbVersionUpdaterProvider TordeniaDbVersionUpdaterProvider = new TordeniaDbVersionUpdaterProvider(conn);
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtension("NOV_DSNC", "Solvitix - Serial number controller", typeof(SerialNumberControllerSolvitix), "SNCONTR");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.SC-ALBS", "Ask for dest. loc. before entering serial numbers? (Y/N)", "NOV_DSNC", "CONVBOOL", false.ToString(), "SC-ALBS", "General");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.SC-AIUC", "Always entering serial numbers in uppercase? (Y/N)", "NOV_DSNC", "CONVBOOL", false.ToString(), "SC-AIUC", "General");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.SC-WSSP", "Picking: Warn when serial number has been sent in the past? (Y/N)", "NOV_DSNC", "CONVBOOL", false.ToString(), "SC-WSSP", "General");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.NOV_SCV", "General - View name", "NOV_DSNC", "CONVSTR", "TORDENIA_SERIAL_NUMBER_VIEW", "NOV_SCV", "Movilitas API");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.NOV_SURL", "Verify single pack - URL", "NOV_DSNC", "CONVSTR", "", "NOV_SURL", "Movilitas API");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.NOV_AURL", "Authentication - URL", "NOV_DSNC", "CONVSTR", "", "NOV_AURL", "Movilitas API");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.NOV_AKEY", "Authentication - API key", "NOV_DSNC", "CONVSTR", "", "NOV_AKEY", "Movilitas API");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.NOV_ASEC", "Authentication - API secret", "NOV_DSNC", "CONVSTR", "", "NOV_ASEC", "Movilitas API");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.NOV_SWHS", "General - Warehouse id", "NOV_DSNC", "CONVSTR", "", "NOV_SWHS", "Movilitas API");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.NOV_LANG", "Verify single pack - language", "NOV_DSNC", "CONVSTR", "", "NOV_LANG", "Movilitas API");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.NOV_PCS", "Verify single pack - product code scheme", "NOV_DSNC", "CONVSTR", "", "NOV_PCS", "Movilitas API");
-            TordeniaDbVersionUpdaterProvider.AddUpdateExtensionParameter("NOV_DSNC.NOV_SCK", "Verify single pack - Channel key", "NOV_DSNC", "CONVSTR", "", "NOV_SCK", "Movilitas API");
+            TordeniaDbVersionUpdaterProvider provider = new TordeniaDbVersionUpdaterProvider(conn);
+            provider.AddUpdateExtension("NOV_DSNC", "Solvitix - Serial number controller", typeof(SerialNumberControllerSolvitix), "SNCONTR");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.SC-ALBS", "Ask for dest. loc. before entering serial numbers? (Y/N)", "NOV_DSNC", "CONVBOOL", false.ToString(), "SC-ALBS", "General");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.SC-AIUC", "Always entering serial numbers in uppercase? (Y/N)", "NOV_DSNC", "CONVBOOL", false.ToString(), "SC-AIUC", "General");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.SC-WSSP", "Picking: Warn when serial number has been sent in the past? (Y/N)", "NOV_DSNC", "CONVBOOL", false.ToString(), "SC-WSSP", "General");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.NOV_SCV", "General - View name", "NOV_DSNC", "CONVSTR", "TORDENIA_SERIAL_NUMBER_VIEW", "NOV_SCV", "Movilitas API");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.NOV_SURL", "Verify single pack - URL", "NOV_DSNC", "CONVSTR", "", "NOV_SURL", "Movilitas API");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.NOV_AURL", "Authentication - URL", "NOV_DSNC", "CONVSTR", "", "NOV_AURL", "Movilitas API");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.NOV_AKEY", "Authentication - API key", "NOV_DSNC", "CONVSTR", "", "NOV_AKEY", "Movilitas API");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.NOV_ASEC", "Authentication - API secret", "NOV_DSNC", "CONVSTR", "", "NOV_ASEC", "Movilitas API");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.NOV_SWHS", "General - Warehouse id", "NOV_DSNC", "CONVSTR", "", "NOV_SWHS", "Movilitas API");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.NOV_LANG", "Verify single pack - language", "NOV_DSNC", "CONVSTR", "", "NOV_LANG", "Movilitas API");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.NOV_PCS", "Verify single pack - product code scheme", "NOV_DSNC", "CONVSTR", "", "NOV_PCS", "Movilitas API");
+            provider.AddUpdateExtensionParameter("NOV_DSNC.NOV_SCK", "Verify single pack - Channel key", "NOV_DSNC", "CONVSTR", "", "NOV_SCK", "Movilitas API");
         }
 
         private static void AddUpdateExtension(string code, string name, Type type, string extensionTypeCode, TordeniaDbConnectionSql conn)

@@ -110,12 +110,12 @@ namespace Fensanix.Sbo.Logex.Solvitix.Providers
                 {
                     // Pool and base document data come from the first serial number's batch only
                     // and are used for every error message built below.
-                    SerialNumberInfo itemInfoForTrucking = serialInfo.GetFirstSerialNumber(serialInfo.FullList[0].BatchNumber);
-                    if (itemInfoForTrucking != null)
+                    SerialNumberInfo firstSerialNumberInfo = serialInfo.GetFirstSerialNumber(serialInfo.FullList[0].BatchNumber);
+                    if (firstSerialNumberInfo != null)
                     {
-                        poolCode = itemInfoForTrucking.PoolCode;
-                        baseTypeLink = itemInfoForTrucking.BaseType;
-                        baseEntryLink = itemInfoForTrucking.BaseEntry;
+                        poolCode = firstSerialNumberInfo.PoolCode;
+                        baseTypeLink = firstSerialNumberInfo.BaseType;
+                        baseEntryLink = firstSerialNumberInfo.BaseEntry;
                     }
                 }
 
